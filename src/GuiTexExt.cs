@@ -1,11 +1,9 @@
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 using System.Reflection.Emit;
 using System.Security.Policy;
-using UnityEngine.EventSystems;
 namespace TransmutationTable {
     internal static class GuiTexExt {
         public static Texture2D SetColor(this Texture2D t, Color c) {

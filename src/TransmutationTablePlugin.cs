@@ -644,6 +644,10 @@ namespace TransmutationTable
             {
                 PreloadProto(TableProto, ref TableItemId);
                 PreloadRecipe(TableRecipe);
+                PreloadProto(BoxProto, ref BoxItemId);
+                PreloadRecipe(BoxRecipe);
+                PreloadProto(StationProto, ref StationItemId);
+                PreloadRecipe(StationRecipe);
                 TablePatches.TableRecipeId = TableRecipe?.ID ?? 0;
                 // Each recipe is paired with the tech its item is unlocked by. A building that
                 // failed to register contributes recipe ID 0.
@@ -660,11 +664,6 @@ namespace TransmutationTable
                 if (TableRecipe != null) TablePatches.ItemRecipeMap[TableItemId] = TableRecipe.ID;
                 if (BoxRecipe != null) TablePatches.ItemRecipeMap[BoxItemId] = BoxRecipe.ID;
                 if (StationRecipe != null) TablePatches.ItemRecipeMap[StationItemId] = StationRecipe.ID;
-
-                PreloadProto(BoxProto, ref BoxItemId);
-                PreloadRecipe(BoxRecipe);
-                PreloadProto(StationProto, ref StationItemId);
-                PreloadRecipe(StationRecipe);
 
                 // Bindings are corrected before the recipe links are rebuilt, so FindRecipes sees
                 // Results that point at each building itself.
