@@ -18,7 +18,11 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (obj is GameObject go) go.SendMessage("OnDestroy");
-            else if (obj is Component c) c.Call("OnDestroy");
+            else if (obj is Component c)
+            {
+                c.Call("OnDestroy");
+                c.gameObject.components.Remove(c);
+            }
         }
 
         public static void DontDestroyOnLoad(Object target) { }
@@ -28,7 +32,7 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        readonly List<Component> components = new List<Component>();
+        internal readonly List<Component> components = new List<Component>();
         public Transform transform;
         public bool activeSelf = true;
 
