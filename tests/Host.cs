@@ -37,6 +37,14 @@ public class Host
         GameMain.NewGame();
     }
 
+    /// <summary>A fresh start for a test: Reload, then a save without the plug-in's data, and no rate budgets left.</summary>
+    public static void Fresh()
+    {
+        Reload();
+        Plugin.IntoOtherSave();
+        Traverse.Create(typeof(TablePatches)).Field<Dictionary<long, double>>("_rateAcc").Value.Clear();
+    }
+
     public static TransmutationTablePlugin Plugin => (TransmutationTablePlugin)Chainloader.Plugins[0];
     public static PlanetFactory Factory => GameMain.data.localPlanet.factory;
     public static long Key(int entityId) => EmcSystem.MakeKey(GameMain.data.localPlanet.id, entityId);
