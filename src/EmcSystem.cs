@@ -652,7 +652,7 @@ namespace TransmutationTable
             // 站点运行参数（开关 + 输出物品列表）
             List<KeyValuePair<long, StationCfg>> cfgPairs = new List<KeyValuePair<long, StationCfg>>();
             foreach (KeyValuePair<long, StationCfg> kv in _stationCfgs)
-                if (kv.Value != null && (kv.Value.AutoBuy || kv.Value.AutoSupply || kv.Value.Outputs.Count > 0))
+                if (kv.Value != null && (!kv.Value.AutoBuy || kv.Value.AutoSupply || !kv.Value.InfiniteDrones || kv.Value.Outputs.Count > 0))
                     cfgPairs.Add(kv);
             w.Write(cfgPairs.Count);
             foreach (KeyValuePair<long, StationCfg> kv in cfgPairs)

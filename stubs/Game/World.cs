@@ -109,12 +109,10 @@ public class PlanetFactory
         transport = new PlanetTransport { factory = this };
     }
 
-    public static void InitPrefabDescArray()
-    {
-        PrefabDescByModelIndex = new PrefabDesc[LDB.models.modelArray.Length];
-        for (int i = 0; i < PrefabDescByModelIndex.Length; i++)
-            PrefabDescByModelIndex[i] = LDB.models.modelArray[i]?.prefabDesc;
-    }
+    public static void InitPrefabDescArray() => PrefabDescByModelIndex = PrefabDescsOfModels();
+
+    /// <summary>Each model's prefabDesc at its model index.</summary>
+    internal static PrefabDesc[] PrefabDescsOfModels() => Array.ConvertAll(LDB.models.modelArray, m => m?.prefabDesc);
 
     public void GameTick()
     {
@@ -563,12 +561,7 @@ public class SpaceSector
 {
     public static PrefabDesc[] PrefabDescByModelIndex;
 
-    public static void InitPrefabDescArray()
-    {
-        PrefabDescByModelIndex = new PrefabDesc[LDB.models.modelArray.Length];
-        for (int i = 0; i < PrefabDescByModelIndex.Length; i++)
-            PrefabDescByModelIndex[i] = LDB.models.modelArray[i]?.prefabDesc;
-    }
+    public static void InitPrefabDescArray() => PrefabDescByModelIndex = PlanetFactory.PrefabDescsOfModels();
 }
 
 /// <summary>The game's own save: the history and the abnormality record, in one file.</summary>

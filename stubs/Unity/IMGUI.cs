@@ -54,12 +54,12 @@ namespace UnityEngine
 
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
         {
-            GUI.Show(text);
+            GUI.Shown.Add(text);
             func(id);
             return screenRect;
         }
 
-        public static void Label(string text, params GUILayoutOption[] options) => GUI.Show(text);
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Shown.Add(text);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Show(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Show(text) ? !value : value;
