@@ -129,9 +129,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { public bool enabled = true; }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class Transform : Component
     {
@@ -207,7 +205,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => KeysDown.Contains(key);
     }
 
-    public enum KeyCode { None = 0, Escape = 27, F9 = 290 }
+    public enum KeyCode { None = 0, F9 = 290 }
 
     public static class Time
     {
@@ -347,7 +345,6 @@ namespace UnityEngine
         public ComputeBuffer(int count, int stride) { }
         /// <summary>Keeps a copy, as the upload to the GPU does.</summary>
         public void SetData(Array data) => this.data = (Array)data.Clone();
-        public void GetData(Array target) => Array.Copy(data, target, Math.Min(data.Length, target.Length));
     }
 }
 
