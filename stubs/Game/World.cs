@@ -512,11 +512,18 @@ public class GameHistoryData
     public HashSet<int> techUnlocked = new HashSet<int>();
     public HashSet<int> itemUnlocked = new HashSet<int>();
 
+    /// <summary>A new game: the starting techs done, with the game's own recipes they unlock.</summary>
     public void SetForNewGame()
     {
         recipeUnlocked.Clear();
         techUnlocked.Clear();
         itemUnlocked.Clear();
+        foreach (int techId in VanillaData.StartTechs)
+        {
+            techUnlocked.Add(techId);
+            foreach (int r in LDB.techs.Select(techId).UnlockRecipes)
+                if (VanillaData.Recipes.Exists(v => v.ID == r)) UnlockRecipe(r);
+        }
     }
 
     public bool TechUnlocked(int techId) => techUnlocked.Contains(techId);
