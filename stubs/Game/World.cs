@@ -120,17 +120,21 @@ public class PlanetFactory
         transport.GameTick();
     }
 
+    /// <summary>The next id of a pool, which doubles when it is full.</summary>
+    internal static int NewSlot<T>(ref T[] pool, ref int cursor)
+    {
+        int id = cursor++;
+        if (id >= pool.Length) Array.Resize(ref pool, pool.Length * 2);
+        return id;
+    }
+
     /// <summary>Host side: builds an entity of the item as the game does, with the components its prefab calls for.</summary>
     public int BuildEntity(int protoId)
     {
         ItemProto item = LDB.items.Select(protoId);
         PrefabDesc desc = PrefabDescByModelIndex[item.ModelIndex];
-        int id = entityCursor++;
-        if (id >= entityPool.Length)
-        {
-            Array.Resize(ref entityPool, entityPool.Length * 2);
-            Array.Resize(ref entitySignPool, entityPool.Length);
-        }
+        int id = NewSlot(ref entityPool, ref entityCursor);
+        Array.Resize(ref entitySignPool, entityPool.Length);
         var e = new EntityData { id = id, protoId = protoId, modelIndex = item.ModelIndex };
         e.powerConId = powerSystem.NewConsumer(id);
         if (desc.isBelt) e.beltId = cargoTraffic.NewBelt(id);
@@ -232,8 +236,7 @@ public class FactorySystem
 
     internal int NewFractionator(int entityId, int pcId)
     {
-        int id = fractionatorCursor++;
-        if (id >= fractionatorPool.Length) Array.Resize(ref fractionatorPool, fractionatorPool.Length * 2);
+        int id = PlanetFactory.NewSlot(ref fractionatorPool, ref fractionatorCursor);
         fractionatorPool[id] = new FractionatorComponent { id = id, entityId = entityId, pcId = pcId };
         return id;
     }
@@ -298,8 +301,7 @@ public class CargoTraffic
 
     internal int NewBelt(int entityId)
     {
-        int id = beltCursor++;
-        if (id >= beltPool.Length) Array.Resize(ref beltPool, beltPool.Length * 2);
+        int id = PlanetFactory.NewSlot(ref beltPool, ref beltCursor);
         pathPool.Add(new CargoPath());
         beltPool[id] = new BeltComponent { id = id, entityId = entityId, segPathId = pathPool.Count - 1 };
         return id;
@@ -338,8 +340,7 @@ public class FactoryStorage
 
     internal int NewStorage(int entityId, int size)
     {
-        int id = storageCursor++;
-        if (id >= storagePool.Length) Array.Resize(ref storagePool, storagePool.Length * 2);
+        int id = PlanetFactory.NewSlot(ref storagePool, ref storageCursor);
         storagePool[id] = new StorageComponent(size) { id = id, entityId = entityId };
         return id;
     }
@@ -428,8 +429,7 @@ public class PlanetTransport
     /// <summary>A vanilla station: its prefab's slots (five on a planetary one) and an empty drone array.</summary>
     public StationComponent NewStationComponent(int _entityId, int _pcId, PrefabDesc _desc)
     {
-        int id = stationCursor++;
-        if (id >= stationPool.Length) Array.Resize(ref stationPool, stationPool.Length * 2);
+        int id = PlanetFactory.NewSlot(ref stationPool, ref stationCursor);
         var st = new StationComponent
         {
             id = id, entityId = _entityId, pcId = _pcId,
@@ -499,8 +499,7 @@ public class PowerSystem
 
     internal int NewConsumer(int entityId)
     {
-        int id = consumerCursor++;
-        if (id >= consumerPool.Length) Array.Resize(ref consumerPool, consumerPool.Length * 2);
+        int id = PlanetFactory.NewSlot(ref consumerPool, ref consumerCursor);
         consumerPool[id] = new PowerConsumerComponent { id = id, entityId = entityId, requiredEnergy = 1000L };
         return id;
     }
