@@ -28,7 +28,7 @@ namespace TransmutationTable
             try
             {
                 int[] itemIds   = new int[] { TransmutationTablePlugin.TableItemId, TransmutationTablePlugin.BoxItemId, TransmutationTablePlugin.StationItemId };
-                int[] recipeIds = new int[] { 9702, 9704, 9706 };
+                int[] recipeIds = new int[] { TransmutationTablePlugin.TableRecipe?.ID ?? 0, TransmutationTablePlugin.BoxRecipe?.ID ?? 0, TransmutationTablePlugin.StationRecipe?.ID ?? 0 };
 
                 bool lost = false;
                 foreach (int id in itemIds) if (id > 0 && IndexMissing(LDB.items, id)) { lost = true; break; }
@@ -234,7 +234,9 @@ namespace TransmutationTable
         {
             try
             {
-                if (id != 9702 && id != 9704 && id != 9706) return;
+                if (id != TransmutationTablePlugin.TableRecipe?.ID
+                    && id != TransmutationTablePlugin.BoxRecipe?.ID
+                    && id != TransmutationTablePlugin.StationRecipe?.ID) return;
                 if (__result != null) return;
                 // Without the mod's own recipe proto there is nothing to append, so no heal is
                 // tried and the original result stays.
@@ -265,7 +267,7 @@ namespace TransmutationTable
             if (set.texture == null) return;
 
             int[] itemIds = new int[] { TransmutationTablePlugin.TableItemId, TransmutationTablePlugin.BoxItemId, TransmutationTablePlugin.StationItemId };
-            int[] recipeIds = new int[] { 9702, 9704, 9706 };
+            int[] recipeIds = new int[] { TransmutationTablePlugin.TableRecipe?.ID ?? 0, TransmutationTablePlugin.BoxRecipe?.ID ?? 0, TransmutationTablePlugin.StationRecipe?.ID ?? 0 };
             bool itemChanged = false, recipeChanged = false;
 
             foreach (int id in itemIds)
