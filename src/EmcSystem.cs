@@ -107,14 +107,14 @@ namespace TransmutationTable
             return EmcOf(ProlifIds[level]) / Math.Max(1, proto.HpMax);
         }
 
-        // 注入指定增产点数的 EMC 成本
-        public static double SprayCostPerIncPoint(int incPoints)
+        // 注入指定增产点数的 EMC 成本（按每件的点数认定档位）
+        public static double SprayCostPerIncPoint(int incPoints, int count)
         {
             if (incPoints <= 0) return 0;
             for (int i = 1; i < ProlifIds.Length; i++)
             {
                 ItemProto proto = LDB.items.Select(ProlifIds[i]);
-                if (proto != null && proto.Ability == incPoints)
+                if (proto != null && proto.Ability == incPoints / Math.Max(1, count))
                     return EmcOf(ProlifIds[i]) / Math.Max(1d, (double)proto.HpMax * proto.Ability);
             }
             ItemProto item1 = LDB.items.Select(ProlifIds[1]);

@@ -133,7 +133,7 @@ namespace TransmutationTable
             if (s.count > 0 && s.itemId > 0)
             {
                 EmcSystem.Learn(s.itemId);
-                double loss = EmcSystem.EmcOf(s.itemId) * s.count + EmcSystem.SprayCostPerIncPoint(s.inc) * s.inc;
+                double loss = EmcSystem.EmcOf(s.itemId) * s.count + EmcSystem.SprayCostPerIncPoint(s.inc, s.count) * s.inc;
                 EmcSystem.Balance += loss;
                 // 转化站是收购者：转成的 E 计入收购统计
                 StationBuyEarned += loss;
@@ -291,9 +291,10 @@ namespace TransmutationTable
                 if (factory.entityPool[station.entityId].protoId != TransmutationTablePlugin.StationItemId) return true;
 
                 EmcSystem.Learn(itemId);
-                // Value is per-item EMC times count plus the spray points priced one by one. For
-                // example, 4 items at 10 EMC with 8 inc points at 0.5 give 40 + 4 = 44.
-                double gain = EmcSystem.EmcOf(itemId) * itemCount + EmcSystem.SprayCostPerIncPoint(itemInc) * itemInc;
+                // Value is per-item EMC times count plus the spray points priced one by one, at the
+                // tier their points per item name. For example, 4 items at 10 EMC with 8 inc points
+                // (2 an item, Mk.II) at 0.5 give 40 + 4 = 44.
+                double gain = EmcSystem.EmcOf(itemId) * itemCount + EmcSystem.SprayCostPerIncPoint(itemInc, itemCount) * itemInc;
                 EmcSystem.Balance += gain;
                 StationBuyEarned += gain;
                 PickedTotal += itemCount;
@@ -442,7 +443,7 @@ namespace TransmutationTable
                             // converted.
                             if (outItem > 0 && grid.itemId == outItem) continue;
                             EmcSystem.Learn(grid.itemId);
-                            EmcSystem.Balance += EmcSystem.EmcOf(grid.itemId) * grid.count + EmcSystem.SprayCostPerIncPoint(grid.inc) * grid.inc;
+                            EmcSystem.Balance += EmcSystem.EmcOf(grid.itemId) * grid.count + EmcSystem.SprayCostPerIncPoint(grid.inc, grid.count) * grid.inc;
                             PickedTotal += grid.count;
                             // The grid goes back to its filter item with zero count, and stackSize
                             // is cleared only when there is no filter, so filtered grids keep
@@ -704,7 +705,7 @@ namespace TransmutationTable
                         {
                             // 收购槽：全部折算成 E
                             EmcSystem.Learn(store.itemId);
-                            double earned = EmcSystem.EmcOf(store.itemId) * store.count + EmcSystem.SprayCostPerIncPoint(store.inc) * store.inc;
+                            double earned = EmcSystem.EmcOf(store.itemId) * store.count + EmcSystem.SprayCostPerIncPoint(store.inc, store.count) * store.inc;
                             EmcSystem.Balance += earned;
                             StationBuyEarned += earned;
                             PickedTotal += store.count;
@@ -794,7 +795,7 @@ namespace TransmutationTable
             if (picked > 0)
             {
                 EmcSystem.Learn(picked);
-                double gain = EmcSystem.EmcOf(picked) * stack + EmcSystem.SprayCostPerIncPoint(inc) * inc;
+                double gain = EmcSystem.EmcOf(picked) * stack + EmcSystem.SprayCostPerIncPoint(inc, stack) * inc;
                 EmcSystem.Balance += gain;
                 PickedTotal++;
             }
