@@ -390,13 +390,10 @@ public class StorageComponent
 public struct StationStore
 {
     public int itemId, count, inc, max, localOrder;
-    public ELogisticStorage localLogic, remoteLogic;
+    public ELogisticStorage localLogic;
 }
 
-public struct StationPriorityLock
-{
-    public byte priorityIndex;
-}
+public struct StationPriorityLock { }
 
 public struct SlotData
 {
@@ -462,7 +459,6 @@ public class PlanetTransport
         }
         s.max = itemId > 0 ? itemCountMax : 0;
         s.localLogic = localLogic;
-        s.remoteLogic = remoteLogic;
     }
 
     /// <summary>Each station takes its input belts' rear cargo into the slot of that item.</summary>

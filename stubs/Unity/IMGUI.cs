@@ -21,7 +21,6 @@ namespace UnityEngine
     public class GUISkin
     {
         public GUIStyle button = new GUIStyle();
-        public GUIStyle label = new GUIStyle();
     }
 
     public sealed class GUILayoutOption { }
@@ -66,8 +65,6 @@ namespace UnityEngine
 
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
         public static void FlexibleSpace() { }

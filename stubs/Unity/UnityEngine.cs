@@ -34,7 +34,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         public Transform transform;
-        public bool activeSelf = true;
 
         public GameObject(string name = "GameObject", params Type[] types)
         {
@@ -44,7 +43,7 @@ namespace UnityEngine
                 if (!typeof(Transform).IsAssignableFrom(t)) Attach((Component)Activator.CreateInstance(t));
         }
 
-        public void SetActive(bool value) => activeSelf = value;
+        public void SetActive(bool value) { }
 
         public T AddComponent<T>() where T : Component, new() => (T)Attach(new T());
 
@@ -84,7 +83,7 @@ namespace UnityEngine
 
         internal override Object Clone(Transform parent)
         {
-            var go = new GameObject(name) { activeSelf = activeSelf };
+            var go = new GameObject(name);
             go.components.Clear();
             foreach (Component c in components)
             {
@@ -184,10 +183,7 @@ namespace UnityEngine
 
     public class Mesh : Object { public Bounds bounds; }
 
-    public struct Bounds
-    {
-        public Vector3 center, size;
-    }
+    public struct Bounds { }
 
     public static class Resources
     {
