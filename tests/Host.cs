@@ -77,17 +77,23 @@ public class Host
     }
 
     /// <summary>A table with an input belt on slot 0 and an output belt on slot 1: (table, input belt, output belt) entity ids.</summary>
-    public static (int table, int input, int output) BuildTable()
+    public static (int table, int input, int output) BuildTable() => BuildWithBelts(TransmutationTablePlugin.TableItemId);
+
+    /// <summary>A building of the item with an input belt on slot 0 and an output belt on slot 1.</summary>
+    public static (int entity, int input, int output) BuildWithBelts(int itemId)
     {
         PlanetFactory f = Factory;
-        int table = f.BuildEntity(TransmutationTablePlugin.TableItemId);
+        int e = f.BuildEntity(itemId);
         int input = f.BuildEntity(2001), output = f.BuildEntity(2001);
-        f.ConnectBelt(input, table, 0, false);
-        f.ConnectBelt(output, table, 1, true);
-        return (table, input, output);
+        f.ConnectBelt(input, e, 0, false);
+        f.ConnectBelt(output, e, 1, true);
+        return (e, input, output);
     }
 
     public static int BeltId(int entityId) => Factory.entityPool[entityId].beltId;
+    public static StorageComponent Storage(int entity) => Factory.factoryStorage.storagePool[Factory.entityPool[entity].storageId];
+    public static StationComponent Station(int entity) => Factory.transport.stationPool[Factory.entityPool[entity].stationId];
+    public static int Count(StorageComponent s, int itemId) => s.grids.Where(g => g.itemId == itemId).Sum(g => g.count);
 
     sealed class Tee : TextWriter
     {

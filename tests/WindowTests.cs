@@ -83,8 +83,8 @@ public class WindowTests : IDisposable
 
         int onBelt = 0;
         while (Host.Factory.cargoTraffic.TryPickItemAtRear(Host.BeltId(output), 1101, null, out byte _, out byte _) == 1101) onBelt++;
-        int inBox = Host.Factory.factoryStorage.storagePool[Host.Factory.entityPool[box].storageId].grids.Where(g => g.itemId == 1103).Sum(g => g.count);
-        StationStore store = Host.Factory.transport.stationPool[Host.Factory.entityPool[station].stationId].storage.Single(s => s.itemId == 1303);
+        int inBox = Host.Count(Host.Storage(box), 1103);
+        StationStore store = Host.Station(station).storage.Single(s => s.itemId == 1303);
         Assert.True(onBelt > 0 && inBox > 0 && store.count > 0);
         Assert.Equal(ELogisticStorage.Supply, store.localLogic);
         Assert.Equal(1000000 - 10 * onBelt - 30 * inBox - 60 * store.count, EmcSystem.Balance);
