@@ -790,9 +790,12 @@ namespace TransmutationTable
                 MigrateLearnedFromPackage();   // 旧档：之前已获得的物品直接点亮
 
             _importedEmc = imported;
+            // The table is built again, so this save's own entries are merged even when an earlier
+            // load or use already built it.
+            _built = false;
             EnsureBuilt();
-            // _learned was cleared above, and EnsureBuilt skips Build when the table already
-            // exists, so the default items are learned again here.
+            // _learned was cleared above, and Build may have failed, so the default items are
+            // learned again here.
             ApplyAlwaysLearned();
 
             TransmutationTablePlugin.Log.LogInfo(

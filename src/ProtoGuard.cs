@@ -311,7 +311,8 @@ namespace TransmutationTable
             }
 
             // The index arrays live on the GPU as compute buffers, so the changed arrays must be
-            // uploaded again or shaders keep seeing the old slots.
+            // uploaded again or shaders keep seeing the old slots. Items and recipes both write
+            // the signal table.
             if (itemChanged)
             {
                 set.itemIconIndexBuffer?.SetData(set.itemIconIndex);
@@ -319,8 +320,9 @@ namespace TransmutationTable
             if (recipeChanged)
             {
                 set.recipeIconIndexBuffer?.SetData(set.recipeIconIndex);
-                set.signalIconIndexBuffer?.SetData(set.signalIconIndex);
             }
+            if (itemChanged || recipeChanged)
+                set.signalIconIndexBuffer?.SetData(set.signalIconIndex);
         }
 
         static void CopyToAtlas(IconSet set, Sprite sprite, uint slot)
@@ -564,6 +566,7 @@ namespace TransmutationTable
                 int regionW = Mathf.Clamp(Mathf.RoundToInt(rect.width), 1, tex.width - x);
                 int regionH = Mathf.Clamp(Mathf.RoundToInt(rect.height), 1, tex.height - y);
                 Color[] px = hostTex.GetPixels(x, y, regionW, regionH); // 左下原点=Unity 惯例
+                UnityEngine.Object.Destroy(hostTex);
 
                 // 区域内须有非透明像素 (alpha > 0.05), 否则视为无效源
                 bool hasVisible = false;
@@ -586,6 +589,7 @@ namespace TransmutationTable
                 // This Blit scales the cropped region to 80x80, the atlas cell size used by
                 // CopyToAtlas, whatever the source region size.
                 Graphics.Blit(purpleTex, rt);
+                UnityEngine.Object.Destroy(purpleTex);
                 RenderTexture.active = rt;
                 Texture2D rtTex = new Texture2D(80, 80, TextureFormat.RGBA32, false);
                 rtTex.ReadPixels(new Rect(0, 0, 80, 80), 0, 0);

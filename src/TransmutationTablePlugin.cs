@@ -92,9 +92,12 @@ namespace TransmutationTable
                 return;
             }
             int _;
-            // Items that the package cannot take are reported through the discarded out value, and
-            // the tip still reports success.
-            GameMain.mainPlayer.package.AddItem(itemId, 1, 0, out _, false);
+            // AddItem returns how many the package took; 0 means it was full.
+            if (GameMain.mainPlayer.package.AddItem(itemId, 1, 0, out _, false) <= 0)
+            {
+                UIRealtimeTip.Popup("背包已满，未能获得 " + label, false, 0);
+                return;
+            }
             UIRealtimeTip.Popup("已获得 " + label + " ×1（F9 随时领取）", true, 0);
             Log.LogInfo("F9 发放" + label + " ×1");
         }
@@ -124,18 +127,18 @@ namespace TransmutationTable
                     template.ID, template.Name, template.ModelIndex));
 
                 // —— 三件建筑各自独立的空闲 ID ——
-                int tableItemId = FindFreeId(GetUsedItemIds(), 9701, 11899);
+                HashSet<int> usedItemIds = GetUsedItemIds(), usedRecipeIds = GetUsedRecipeIds();
+                int tableItemId = FindFreeId(usedItemIds, 9701, 11899);
                 // The recipe ID search starts one past the item ID. The box search starts at
                 // table+2 and the station search at table+4. With the table at 9701, the searches
                 // start at 9702, 9703 and 9705, which match the default static IDs.
-                int tableRecipeId = FindFreeId(GetUsedRecipeIds(), tableItemId + 1, 11999);
-                int boxItemId = FindFreeId(GetUsedItemIds(), tableItemId + 2, 11899);
-                int boxRecipeId = FindFreeId(GetUsedRecipeIds(), boxItemId + 1, 11999);
-                // Each search is run against the item set as it is now. Neither the table ID nor
-                // the box ID has been registered yet, so the differing start offsets are what keep
-                // the three item IDs apart.
-                int stationItemId = FindFreeId(GetUsedItemIds(), tableItemId + 4, 11899);
-                int stationRecipeId = FindFreeId(GetUsedRecipeIds(), stationItemId + 1, 11999);
+                int tableRecipeId = FindFreeId(usedRecipeIds, tableItemId + 1, 11999);
+                int boxItemId = FindFreeId(usedItemIds, tableItemId + 2, 11899);
+                int boxRecipeId = FindFreeId(usedRecipeIds, boxItemId + 1, 11999);
+                // Neither the table ID nor the box ID has been registered yet; FindFreeId adds each
+                // ID it hands out to the set it searched, so later searches skip it.
+                int stationItemId = FindFreeId(usedItemIds, tableItemId + 4, 11899);
+                int stationRecipeId = FindFreeId(usedRecipeIds, stationItemId + 1, 11999);
 
                 const int tableBuildIndex = 404, boxBuildIndex = 405, stationBuildIndex = 406;
                 TechProto tableTech = LDB.techs?.Select(1603);
@@ -768,10 +771,11 @@ namespace TransmutationTable
         /// </summary>
         private static int FindFreeId(HashSet<int> used, int start, int max)
         {
-            // The range includes max. When every ID in the range is taken, start is returned even
-            // though it is in use; PreloadProto later logs that collision.
+            // The range includes max. The ID found is added to used. When every ID in the range is
+            // taken, start is returned even though it is in use; PreloadProto later logs that
+            // collision.
             for (int id = start; id <= max; id++)
-                if (!used.Contains(id)) return id;
+                if (used.Add(id)) return id;
             return start;
         }
 
@@ -930,9 +934,9 @@ namespace TransmutationTable
                 try
                 {
                     // The model that is overridden is the building's own model. When purple
-                    // tinting failed, that is the template's shared model, and its icon changes
-                    // too.
-                    var mp = LDB.models?.Select(item.ModelIndex);
+                    // tinting failed, the building keeps the template's shared model, which is left
+                    // as it is.
+                    var mp = item.ModelIndex != template.ModelIndex ? LDB.models?.Select(item.ModelIndex) : null;
                     mp?.OverrideIconSprite(purple);
                 }
                 catch { }
