@@ -101,10 +101,10 @@ namespace TransmutationTable
                 if (!_itemUnlockDiagDone)
                 {
                     _itemUnlockDiagDone = true;
-                    var __pt = LDB.items?.Select(itemId);
+                    var proto = LDB.items?.Select(itemId);
                     TransmutationTablePlugin.Log.LogInfo(
-                        $"[ItemUnlocked诊断] 物品{itemId}: maincraft={(__pt?.maincraft != null ? __pt.maincraft.ID.ToString() : "null")}, " +
-                        "recipes=" + (__pt?.recipes != null ? __pt.recipes.Count.ToString() : "null") + ", " +
+                        $"[ItemUnlocked诊断] 物品{itemId}: maincraft={(proto?.maincraft != null ? proto.maincraft.ID.ToString() : "null")}, " +
+                        "recipes=" + (proto?.recipes != null ? proto.recipes.Count.ToString() : "null") + ", " +
                         $"原版判定={__result}, 配方{rid}已解锁={__instance.recipeUnlocked.Contains(rid)}");
                 }
                 // For mapped items the recipe state fully replaces the vanilla result, in both
@@ -133,10 +133,10 @@ namespace TransmutationTable
             if (s.count > 0 && s.itemId > 0)
             {
                 EmcSystem.Learn(s.itemId);
-                double loss = EmcSystem.EmcOf(s.itemId) * s.count + EmcSystem.SprayCostPerIncPoint(s.inc, s.count) * s.inc;
-                EmcSystem.Balance += loss;
+                double earned = EmcSystem.EmcOf(s.itemId) * s.count + EmcSystem.SprayCostPerIncPoint(s.inc, s.count) * s.inc;
+                EmcSystem.Balance += earned;
                 // 转化站是收购者：转成的 E 计入收购统计
-                StationBuyEarned += loss;
+                StationBuyEarned += earned;
                 PickedTotal += s.count;
             }
         }
@@ -147,7 +147,7 @@ namespace TransmutationTable
 
         /// <summary>
         /// Returns the budget after this tick's refill. Callers must pass what they actually used
-        /// to RefundRateBudget, or the budget will sit at its cap.
+        /// to SpendRateBudget, or the budget will sit at its cap.
         /// </summary>
         static double TakeRateBudget(long key, int speedPerSec)
         {
@@ -163,10 +163,10 @@ namespace TransmutationTable
             return acc;
         }
         /// <summary>
-        /// Despite the name, this subtracts the amount used from the stored budget; the fractional
-        /// remainder carries over to later ticks.
+        /// Subtracts the amount used from the stored budget; the fractional remainder carries over
+        /// to later ticks.
         /// </summary>
-        static void RefundRateBudget(long key, double used)
+        static void SpendRateBudget(long key, double used)
         {
             // 扣除实际消耗的预算
             lock (_rateAcc)
@@ -488,7 +488,7 @@ namespace TransmutationTable
                                 }
                             }
                             else NoEmcSkipTotal++;
-                            RefundRateBudget(budgetKey, Math.Max(0, want));
+                            SpendRateBudget(budgetKey, Math.Max(0, want));
                         }
                     }
                 }
@@ -786,7 +786,7 @@ namespace TransmutationTable
                 }
                 // Only inserted items are deducted from the budget; the unused part stays for the
                 // next tick.
-                RefundRateBudget(budgetKey, inserted);
+                SpendRateBudget(budgetKey, inserted);
                 return;
             }
             // Takes one cargo from the rear. Its stack may hold several items, all of which are
