@@ -218,25 +218,25 @@ namespace TransmutationTable
                 if (__result.storage == null) return;
                 // Stations that already have 6 or more slots, or that belong to other prototypes,
                 // are left alone.
-                if (__result.storage.Length >= 6) return;
+                if (__result.storage.Length >= EmcSystem.StationSlotCount) return;
                 var factory = __instance.factory;
                 if (factory == null || factory.entityPool == null) return;
                 if (_entityId <= 0 || _entityId >= factory.entityPool.Length) return;
                 if (factory.entityPool[_entityId].protoId != TransmutationTablePlugin.StationItemId) return;
 
                 int oldLen = __result.storage.Length;
-                var newStorage = new StationStore[6];
+                var newStorage = new StationStore[EmcSystem.StationSlotCount];
                 // Existing slots are copied over in order; new slots start empty. priorityLocks is
                 // replaced with a fresh array of 6 to keep its length matching storage.
-                for (int i = 0; i < oldLen && i < 6; i++) newStorage[i] = __result.storage[i];
+                for (int i = 0; i < oldLen && i < EmcSystem.StationSlotCount; i++) newStorage[i] = __result.storage[i];
                 __result.storage = newStorage;
-                __result.priorityLocks = new StationPriorityLock[6];
+                __result.priorityLocks = new StationPriorityLock[EmcSystem.StationSlotCount];
 
                 // 空闲无人机 = 总数 - 工作中
                 if (__result.workDroneDatas != null && __result.workDroneDatas.Length > 0)
                     __result.idleDroneCount = __result.workDroneDatas.Length - __result.workDroneCount;
 
-                TransmutationTablePlugin.Log.LogInfo($"[转化站] 实体 {_entityId} 槽位扩容 {oldLen} → {6}，预装无人机 {__result.idleDroneCount} 架");
+                TransmutationTablePlugin.Log.LogInfo($"[转化站] 实体 {_entityId} 槽位扩容 {oldLen} → {EmcSystem.StationSlotCount}，预装无人机 {__result.idleDroneCount} 架");
             }
             catch (Exception ex) { Diag.Error("转化站扩容", ex); }
         }
@@ -526,7 +526,7 @@ namespace TransmutationTable
                     if (factory.entityPool[st.entityId].protoId != TransmutationTablePlugin.StationItemId) continue;
                     long key = EmcSystem.MakeKey(factory.planet.id, st.entityId);
                     var cfg = EmcSystem.GetStationCfg(key);
-                    int slotCount = Math.Min(6, st.storage != null ? st.storage.Length : 0);
+                    int slotCount = Math.Min(EmcSystem.StationSlotCount, st.storage != null ? st.storage.Length : 0);
                     if (slotCount <= 0) continue;
                     ClearPowerDemand(factory, st.entityId, consumerPool);
 
