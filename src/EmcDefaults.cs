@@ -1,5 +1,3 @@
-using System;
-
 namespace TransmutationTable
 {
     /// <summary>
@@ -8,7 +6,7 @@ namespace TransmutationTable
     /// </summary>
     internal static class EmcDefaults
     {
-        public static readonly ValueTuple<int, int>[] Prices =
+        public static readonly (int, int)[] Prices =
         {
             (1116, 20),   // 硫酸
             (1120, 10),   // 氢

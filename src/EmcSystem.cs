@@ -18,7 +18,7 @@ namespace TransmutationTable
         /// </summary>
         private static HashSet<int> _locked = new HashSet<int>();
         // 锚点（物品id, 候选名称, EMC）：先按 id 查找，找不到再按名称匹配
-        private static readonly ValueTuple<int, string[], double>[] Anchors = new(int, string[], double)[]
+        private static readonly (int, string[], double)[] Anchors =
         {
             // 基础矿物
             (1001, new[] { "iron ore", "铁矿" }, 10),
@@ -211,7 +211,7 @@ namespace TransmutationTable
         // 物品获得过一次即永久点亮；旧存档在首次加载时从背包做一次性迁移。
         private static readonly HashSet<int> _learned = new HashSet<int>();
         // 默认就学习过的物品
-        private static readonly ValueTuple<int, string[]>[] AlwaysLearned =
+        private static readonly (int, string[])[] AlwaysLearned =
         {
             (1099, new[] { "sand", "沙土" }),
         };
@@ -254,8 +254,7 @@ namespace TransmutationTable
             foreach (KeyValuePair<int, double> kv in _emc)
                 if (kv.Key > 0) _learned.Add(kv.Key);
             // 全物品表（即使无价值）也一并点亮
-            ItemProtoSet items = LDB.items;
-            ItemProto[] all = items?.dataArray;
+            ItemProto[] all = LDB.items?.dataArray;
             if (all != null)
             {
                 for (int i = 0; i < all.Length; i++)
@@ -361,9 +360,8 @@ namespace TransmutationTable
             }
 
             // 0b. 内置基准价（锁定），价格文件已给出的不覆盖
-            foreach (ValueTuple<int, int> kv in EmcDefaults.Prices)
+            foreach ((int id, int val) in EmcDefaults.Prices)
             {
-                int id = kv.Item1; int val = kv.Item2;
                 if (_locked.Contains(id)) continue;
                 _emc[id] = val;
                 _locked.Add(id);
@@ -424,12 +422,11 @@ namespace TransmutationTable
                         int itemId = r.Results[k];
                         // 锁定值不被正向推导覆盖
                         if (_locked.Contains(itemId)) continue;
-                        double cur = avg;
                         // The forward pass only ever raises a value. An item made by several
                         // recipes ends up with the highest per-output cost among them.
-                        if (!_emc.TryGetValue(itemId, out double old) || cur > old + 1e-9)
+                        if (!_emc.TryGetValue(itemId, out double old) || avg > old + 1e-9)
                         {
-                            _emc[itemId] = Math.Round(cur, 4);
+                            _emc[itemId] = Math.Round(avg, 4);
                             changed = true;
                         }
                     }
@@ -547,7 +544,7 @@ namespace TransmutationTable
                     if (recipes == null) return;
                     foreach (RecipeProto r in recipes)
                     {
-                        if (r ==null || r.Items == null || r.Results == null) continue;
+                        if (r == null || r.Items == null || r.Results == null) continue;
                         List<string> ins = new List<string>();
                         for (int k = 0; k < r.Items.Length; k++)
                             ins.Add($"{r.Items[k]}x{(r.ItemCounts != null && k < r.ItemCounts.Length ? r.ItemCounts[k] : 1)}");
@@ -607,8 +604,7 @@ namespace TransmutationTable
                 using (StreamWriter w = new StreamWriter(path))
                 {
                     w.WriteLine("ID\t英文名Name\t本地化名name\tEMC");
-                    ItemProtoSet items = LDB.items;
-                    foreach (ItemProto p in items.dataArray)
+                    foreach (ItemProto p in LDB.items.dataArray)
                     {
                         if (p == null) continue;
                         // Values are written with up to four decimals, and unpriced items are

@@ -180,7 +180,7 @@ namespace TransmutationTable
                 Proto p = arr.GetValue(i) as Proto;
                 // Later entries with the same ID overwrite earlier ones, so the index ends up
                 // pointing at the last array slot holding that ID.
-                if (p != null && p != null) newIdx[p.ID] = i;
+                if (p != null) newIdx[p.ID] = i;
             }
             fi.SetValue(protoSet, newIdx);
         }
@@ -214,7 +214,7 @@ namespace TransmutationTable
                 {
                     __result = real;
                     // 有时 dataIndices 也是坏的: 顺手补齐
-                    if (__result != null && (GetIndices(LDB.items) == null || !GetIndices(LDB.items).ContainsKey(id)))
+                    if (GetIndices(LDB.items) == null || !GetIndices(LDB.items).ContainsKey(id))
                         SelfHeal("物品", id);
                 }
                 else

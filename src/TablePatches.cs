@@ -32,8 +32,7 @@ namespace TransmutationTable
         };
 
         /// <summary>物品ID → E系统配方ID 映射：物品解锁判定以该配方是否解锁为准。</summary>
-        public static readonly System.Collections.Generic.Dictionary<int, int> ItemRecipeMap =
-            new System.Collections.Generic.Dictionary<int, int>();
+        public static readonly Dictionary<int, int> ItemRecipeMap = new Dictionary<int, int>();
 
         // ================================================================
         // 解锁同步：按绑定科技的解锁状态补解锁或锁定 E 系统配方
@@ -43,9 +42,8 @@ namespace TransmutationTable
             try
             {
                 if (h?.recipeUnlocked == null) return;
-                foreach (var p in RecipeTechPairs)
+                foreach ((int recipeId, int techId) in RecipeTechPairs)
                 {
-                    int recipeId = p.recipeId, techId = p.techId;
                     if (recipeId <= 0) continue;
                     var tech = LDB.techs?.Select(techId);
                     // LDB 未加载完时 tech 为 null：保留配方（避免错误锁定）
@@ -830,18 +828,18 @@ namespace TransmutationTable
                     sb.Append("  ← ").Append(f).Append('\n');
                     shown++;
                 }
-                Diag.Warn("游戏内红字提示", $"{text}\n{sb.ToString()}");
+                Diag.Warn("游戏内红字提示", $"{text}\n{sb}");
             }
             catch { /* 日志 Postfix 绝不能崩游戏 */ }
         }
 
         [HarmonyPostfix, HarmonyPatch(typeof(UIRealtimeTip), "Popup", new Type[] { typeof(string), typeof(bool), typeof(int) })]
         public static void UIRealtimeTip_Popup_Str_Postfix(string text) => LogTip(text);
-        [HarmonyPostfix, HarmonyPatch(typeof(UIRealtimeTip), "Popup", new Type[] { typeof(string), typeof(UnityEngine.Vector2), typeof(int) })]
+        [HarmonyPostfix, HarmonyPatch(typeof(UIRealtimeTip), "Popup", new Type[] { typeof(string), typeof(Vector2), typeof(int) })]
         public static void UIRealtimeTip_Popup_V2_Postfix(string text) => LogTip(text);
-        [HarmonyPostfix, HarmonyPatch(typeof(UIRealtimeTip), "Popup", new Type[] { typeof(string), typeof(UnityEngine.Vector2), typeof(bool) })]
+        [HarmonyPostfix, HarmonyPatch(typeof(UIRealtimeTip), "Popup", new Type[] { typeof(string), typeof(Vector2), typeof(bool) })]
         public static void UIRealtimeTip_Popup_V2B_Postfix(string text) => LogTip(text);
-        [HarmonyPostfix, HarmonyPatch(typeof(UIRealtimeTip), "Popup", new Type[] { typeof(string), typeof(UnityEngine.Vector3), typeof(bool), typeof(int) })]
+        [HarmonyPostfix, HarmonyPatch(typeof(UIRealtimeTip), "Popup", new Type[] { typeof(string), typeof(Vector3), typeof(bool), typeof(int) })]
         public static void UIRealtimeTip_Popup_V3_Postfix(string text) => LogTip(text);
         [HarmonyPostfix, HarmonyPatch(typeof(UIRealtimeTip), "Popup", new Type[] { typeof(string), typeof(string), typeof(int) })]
         public static void UIRealtimeTip_Popup_Snd_Postfix(string text) => LogTip(text);

@@ -91,9 +91,8 @@ namespace TransmutationTable
                 UIRealtimeTip.Popup(label + " 物品尚未注册，请重启游戏", false, 0);
                 return;
             }
-            int _;
             // AddItem returns how many the package took; 0 means it was full.
-            if (GameMain.mainPlayer.package.AddItem(itemId, 1, 0, out _, false) <= 0)
+            if (GameMain.mainPlayer.package.AddItem(itemId, 1, 0, out int _, false) <= 0)
             {
                 UIRealtimeTip.Popup("背包已满，未能获得 " + label, false, 0);
                 return;
@@ -411,7 +410,7 @@ namespace TransmutationTable
                 ModelProtoSet ms = LDB.models;
                 int idx = ms.dataArray.Length;
                 // 1. 追加到 dataArray
-                System.Array.Resize(ref ms.dataArray, idx + 1);
+                Array.Resize(ref ms.dataArray, idx + 1);
                 ms.dataArray[idx] = p;
                 // 2. 重建 modelArray 索引
                 ModelProto[] newArr = new ModelProto[Math.Max(2048, modelIndex + 1)];
