@@ -1,9 +1,4 @@
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using System.Reflection.Emit;
-using System.Security.Policy;
 namespace TransmutationTable {
     internal static class GuiTexExt {
         public static Texture2D SetColor(this Texture2D t, Color c) {
