@@ -6,7 +6,7 @@ using BepInEx;
 
 namespace TransmutationTable
 {
-    // 万物转换表的数据层：EMC（能量物质等价）价值表 + 转换台输出队列。
+    // 万物转换表的数据层：EMC（能量物质等价）价值表 + 转化桌输出队列。
     public static class EmcSystem
     {
         private static List<ItemProto> _sortedItems;
@@ -58,11 +58,11 @@ namespace TransmutationTable
 
         public const int StationSlotCount = 6;
 
-        // 转换台按「行星ID:实体ID」持久化输出队列，存档不丢
+        // 转化桌按「行星ID:实体ID」持久化输出队列，存档不丢
         private static Dictionary<long, int[]> _outputs = new Dictionary<long, int[]>();
         // 站点运行参数，按「行星ID:实体ID」持久化
         private static Dictionary<long, StationCfg> _stationCfgs = new Dictionary<long, StationCfg>();
-        // 建筑程度配置（输出速度 / 增产光喷涂层级）
+        // 建筑程度配置（输出速度 / 增产剂喷涂层级）
         private static Dictionary<long, BuildCfg> _buildCfgs = new Dictionary<long, BuildCfg>();
         // 喷涂用增产剂 ID（0=无，1141/1142/1143=增产剂Mk.I/II/III）
         private static readonly int[] ProlifIds = { 0, 1141, 1142, 1143 };
@@ -174,7 +174,7 @@ namespace TransmutationTable
             GetOutputArray(key)[slot] = itemId;
         }
 
-        // 「万用空盒」输出配置（第 4 槽）
+        // 「转化箱」输出配置（第 4 槽）
         public static int GetBoxOutput(long key)
         {
             return GetOutputArray(key)[3];
@@ -660,7 +660,7 @@ namespace TransmutationTable
                 w.Write(kv.Value.Outputs.Count);
                 foreach (int m in kv.Value.Outputs) w.Write(m);
             }
-            // 建筑程度配置（输出速度 / 增产光层级）
+            // 建筑程度配置（输出速度 / 增产剂层级）
             List<KeyValuePair<long, BuildCfg>> bcPairs = new List<KeyValuePair<long, BuildCfg>>();
             foreach (KeyValuePair<long, BuildCfg> kv in _buildCfgs)
                 if (kv.Value != null && (kv.Value.OutputSpeed != 60 || kv.Value.SprayLevel != 0))

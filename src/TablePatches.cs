@@ -348,7 +348,7 @@ namespace TransmutationTable
         }
 
         // ================================================================
-        // 每个逻辑帧处理所有星球上的转化桌 / 兑换箱 / 转化站
+        // 每个逻辑帧处理所有星球上的转化桌 / 转化箱 / 转化站
         // ================================================================
         [HarmonyPostfix, HarmonyPatch(typeof(GameMain), "FixedUpdate")]
         public static void GameMain_FixedUpdate_Postfix()
@@ -419,7 +419,7 @@ namespace TransmutationTable
                 HandleLane(traffic, frac.belt2, frac.isOutput2, 2, key);
             }
 
-            // ---- 兑换箱：非输出物品折算成 E，输出物品补到一组 ----
+            // ---- 转化箱：非输出物品折算成 E，输出物品补到一组 ----
             if (factory.factoryStorage != null && factory.factoryStorage.storagePool != null)
             {
                 var storagePool = factory.factoryStorage.storagePool;
