@@ -536,9 +536,9 @@ namespace TransmutationTable
             // Grid numbers encode page*1000 + row*100 + column. The search starts one row below
             // the base, at the base column. Example: base 1305 gives page 1, row 4, column 5, so
             // the first candidate is 1405. A base of 0 gives a first candidate of 1201.
-            int bp = Math.Max(1, baseGrid / 1000);
-            int bc = Math.Max(1, (baseGrid % 1000) / 100) + 1;
-            int br = Math.Max(1, baseGrid % 100);
+            int page = Math.Max(1, baseGrid / 1000);
+            int row = Math.Max(1, (baseGrid % 1000) / 100) + 1;
+            int col = Math.Max(1, baseGrid % 100);
             var result = new int[count];
             for (int i = 0; i < count; i++)
             {
@@ -548,11 +548,11 @@ namespace TransmutationTable
                 // reset between buildings, so later buildings are placed after earlier ones.
                 for (int step = 0; step < 400 && !placed; step++)
                 {
-                    int g = bp * 1000 + bc * 100 + br;
-                    if (br <= 14 && bc <= 8 && !used.Contains(g)) { used.Add(g); result[i] = g; placed = true; }
-                    br++;           // 列向右
-                    if (br > 14) { br = 1; bc++; }  // 行满则换下一行
-                    if (bc > 8) { bc = 1; bp++; }   // 页满则换下一页
+                    int g = page * 1000 + row * 100 + col;
+                    if (col <= 14 && row <= 8 && !used.Contains(g)) { used.Add(g); result[i] = g; placed = true; }
+                    col++;          // 列向右
+                    if (col > 14) { col = 1; row++; }  // 行满则换下一行
+                    if (row > 8) { row = 1; page++; }  // 页满则换下一页
                 }
                 // When nothing is free, the building shares the base cell, or 1101 if the base is
                 // lower than that. Grid cells are then no longer guaranteed to be unique.
