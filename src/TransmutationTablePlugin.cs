@@ -151,7 +151,7 @@ namespace TransmutationTable
                 // 转化桌：克隆分馏器模型并淡淡染紫，使用独立的 ModelIndex。
                 int tableModelIndex = RegisterPurpleModel(template, "转化桌-紫", 0.35f);
 
-                // —— ① 转化桌（堆叠 20）——
+                // —— 转化桌（堆叠 20）——
                 ItemProto tableProto = new ItemProto
                 {
                     ID = tableItemId,
